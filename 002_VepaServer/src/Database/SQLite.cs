@@ -1,0 +1,169 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SQLite;
+using System.Globalization;
+using System.Linq;
+using System.Text;
+
+using Vepa.Shared;
+
+
+
+
+namespace Vepa.Server.Database
+{
+    /// <summary>
+    /// SQLite-backed store of timetable versions; one connection is opened by Open and shared by
+    /// every query.
+    /// </summary>
+    public class SQLite:IDatabase
+    {
+        private static readonly log4net.ILog log = log4net.LogManager.GetLogger(typeof(SQLite));
+
+        SQLiteConnection con;
+        SQLiteCommand cmd;
+        CultureInfo provider = CultureInfo.InvariantCulture;
+
+        
+
+        
+        public SQLite()
+        {
+            
+        }
+
+        public void Open()
+        {
+            // Relative path, so the database file lands in the process working directory.
+            var databaseFile = "db.sqlite";
+            con = new SQLiteConnection();
+            con.ConnectionString = "Data Source=" + databaseFile;
+            con.Open();
+
+            // The cmd field is reassigned by every method, so concurrent calls on one instance
+            // share it.
+            using (cmd = new SQLiteCommand(con))
+            {
+                //Create table
+                cmd.CommandText = String.Format("CREATE TABLE IF NOT EXISTS Vepas (id integer primary key, version INTERGER NOT NULL, release DATETIME, hash TEXT);");
+                cmd.ExecuteNonQuery();
+
+
+
+                log.Info("Created table \"Vepa\"");
+            }
+
+        }
+
+        public void Close()
+        {
+            con.Close();
+            con.Dispose();
+        }
+
+        /// <summary>
+        /// Stores version and release only; the hash column is not written here.
+        /// </summary>
+        public void createVepaInfo(VepaInfo vepa)
+        {
+            using (cmd = new SQLiteCommand(con))
+            {
+                //update version
+                cmd.CommandText = "INSERT INTO Vepas (version, release) VALUES(@version, @release)";
+                cmd.Parameters.AddWithValue("@version", vepa.Version);
+                // Stored as culture-dependent text; the readers parse it with the invariant
+                // culture, so both must agree for reads to succeed.
+                cmd.Parameters.AddWithValue("@release", vepa.ReleaseDateTime.ToString());
+                cmd.ExecuteNonQuery();
+            }
+            log.Info("Created new Vepa entry (Version: " + vepa.Version + ")");
+        }
+
+        /// <summary>
+        /// Returns null when no row has the requested version; with duplicate versions only the
+        /// first row read is used.
+        /// </summary>
+        public VepaInfo getVepaInfo(int version)
+        {
+            VepaInfo vepa = new VepaInfo();
+            using (cmd = new SQLiteCommand(con))
+            {
+                cmd.CommandText = "SELECT version, release FROM Vepas WHERE(version=@version)";
+                cmd.Parameters.AddWithValue("@version", version);
+                SQLiteDataReader r = cmd.ExecuteReader();
+                // Read is called before HasRows, so HasRows is the only test for an empty result.
+                r.Read();
+                if (r.HasRows)
+                {
+                    vepa.Version = r.GetInt32(0);
+                    // AssumeUniversal treats the stored text as UTC and returns a local-time
+                    // value.
+                    vepa.ReleaseDateTime = DateTime.Parse(r.GetString(1), provider, DateTimeStyles.AssumeUniversal);
+                }
+                else
+                {
+                    vepa = null;
+                }
+
+                r.Close();
+                r.Dispose();
+            }
+
+            return vepa;
+        }
+
+        /// <summary>
+        /// Returns an empty array when the table is empty; row order is whatever SQLite yields,
+        /// since there is no ORDER BY.
+        /// </summary>
+        public VepaInfo[] getAllVepaInfos()
+        {
+            List<VepaInfo> vepas = new List<VepaInfo>();
+            using (cmd = new SQLiteCommand(con))
+            {
+                cmd.CommandText = String.Format("SELECT version, release FROM Vepas");
+                SQLiteDataReader r = cmd.ExecuteReader();
+                while (r.Read())
+                {
+                    VepaInfo vepa = new VepaInfo();
+                    vepa.Version = r.GetInt32(0);
+                    vepa.ReleaseDateTime = DateTime.Parse(r.GetString(1), provider, DateTimeStyles.AssumeUniversal);
+                    vepas.Add(vepa);
+                }
+
+                r.Close();
+                r.Dispose();
+            }
+            return vepas.ToArray();
+        }
+
+        /// <summary>
+        /// Returns null on an empty table, which callers use to detect the first download.
+        /// </summary>
+        public VepaInfo getLatestVepaInfo()
+        {
+            VepaInfo vepa = new VepaInfo();
+            using (cmd = new SQLiteCommand(con))
+            {
+                cmd.CommandText = String.Format("SELECT version, release FROM Vepas ORDER BY version DESC LIMIT 1");
+                SQLiteDataReader r = cmd.ExecuteReader();
+                r.Read();
+                if (r.HasRows)
+                {
+                    vepa.Version = r.GetInt32(0);
+                    vepa.ReleaseDateTime = DateTime.Parse(r.GetString(1), provider, DateTimeStyles.AssumeUniversal);
+                }
+                else
+                {
+                    vepa = null;
+                }
+
+                r.Close();
+                r.Dispose();
+            }
+
+            return vepa;
+        }
+    }
+}

@@ -1,0 +1,66 @@
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+
+namespace Vepa.Server.Networking
+{
+    /// <summary>
+    /// Accepts clients and starts one ServerThread for each.
+    /// </summary>
+    class TCPServer
+    {
+        private static readonly log4net.ILog log = log4net.LogManager.GetLogger(typeof(TCPServer));
+
+        /// <summary>
+        /// The listener binds port 7879 itself; serverListenPort is only logged.
+        /// </summary>
+        private TcpListener listener = new TcpListener(IPAddress.Any, 7879);
+        private Thread mainThread;
+        public int serverListenPort = 7879;
+
+        List<ServerThread> serverThreads = new List<ServerThread>();
+
+        public TCPServer()
+        {
+
+        }
+        public void Start()
+        {
+            log.Info("Starting Listern on Port " + serverListenPort);
+            listener.Start();
+            mainThread = new Thread(listen);
+            mainThread.Start();
+        }
+
+        /// <summary>
+        /// Blocks until every client thread has cleared running; it is never cleared in
+        /// ServerThread, so this waits forever once any client has connected.
+        /// </summary>
+        public void Stop()
+        {
+            log.Info("Killing all TCP connections");
+            mainThread.Abort();
+            foreach (ServerThread t in serverThreads)
+            {
+                t.stop = true;
+                while (t.running)
+                    Thread.Sleep(500);
+            }
+
+        }
+
+
+        private void listen()
+        {
+            log.Info("Listining...");
+            while (true)
+            {
+                TcpClient newConnection = listener.AcceptTcpClient();
+                // Finished ServerThreads are never removed, so the list grows with every
+                // connection.
+                serverThreads.Add(new ServerThread(newConnection));
+            }
+        }
+    }
+}

@@ -1,0 +1,221 @@
+using System;
+
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Security.Cryptography;
+
+using System.Timers;
+using Vepa.Server.Database;
+using Vepa.Shared;
+
+namespace Vepa.Server
+{
+    /// <summary>
+    /// Downloads the timetable PDF, numbers its versions and serves stored copies.
+    /// </summary>
+    static class VepaManager
+    {
+        private static readonly log4net.ILog log = log4net.LogManager.GetLogger(typeof(VepaManager));
+
+        static bool _autoupdate;
+        static int _updateinterval;
+        static Timer updateTimer;
+        static Uri uri = new Uri("https://schedule.example/vertretung/vertretung.pdf");
+
+        static IDatabase db;
+
+        public static bool AutoUpdate
+        {
+            get
+            {
+                return _autoupdate;
+            }
+            set
+            {
+                _autoupdate = value;
+                // Enabling the timer starts polling; each tick runs UpdateTimerEvent on a
+                // thread-pool thread.
+                if (_autoupdate)
+                    updateTimer.Enabled = true;
+                else
+                    updateTimer.Enabled = false;
+            }
+        }
+
+        public static int UpdateInterval
+        {
+            get
+            {
+                return _updateinterval;
+            }
+            // Setting the interval always enables the timer, even while AutoUpdate is false.
+            set
+            {
+                _updateinterval = value;
+                updateTimer.Enabled = false;
+                updateTimer.Interval = value;
+                updateTimer.Enabled = true;
+
+            }
+        }
+
+        public static void Init()
+        {
+            log.Info("Initializing VepaManager");
+
+            db = new SQLite();
+            db.Open();
+
+            // The relative path "pdf" is used for both storing and reading PDFs;
+            // Config.PDFLocation is not consulted.
+            if (!Directory.Exists("pdf"))
+                Directory.CreateDirectory("pdf");
+
+            updateTimer = new Timer();
+            updateTimer.Interval = 5000;
+            updateTimer.Elapsed += UpdateTimerEvent;
+        }
+
+
+        /// <summary>
+        /// Info is null for an unknown version; a missing file yields FileAvailable false and Data
+        /// null, with the error only logged.
+        /// </summary>
+        public static VepaPDF getVepa(int version)
+        {
+            VepaPDF vepa = new VepaPDF();
+            vepa.Info = db.getVepaInfo(version);
+
+            StringBuilder vepaPath = new StringBuilder(9);
+            vepaPath.Append("pdf/");
+            // File names are the version number, e.g. version 3 reads pdf/3.pdf.
+            vepaPath.Append(version);
+            vepaPath.Append(".pdf");
+            try
+            {
+
+
+                if (File.Exists(vepaPath.ToString()))
+                {
+                    using (FileStream fs = new FileStream(vepaPath.ToString(), FileMode.Open))
+                    {
+                        BinaryReader br = new BinaryReader(fs);
+
+                        // The whole file is loaded and base64-encoded, so a response grows about
+                        // 4/3 of the file size.
+                        vepa.Data = Convert.ToBase64String(br.ReadBytes((int)fs.Length));
+
+                        br.Close();
+                        fs.Close();
+
+                        vepa.FileAvailable = true;
+                    }
+                }
+                else
+                {
+                    vepa.FileAvailable = false;
+                    throw new FileNotFoundException();
+                }
+            }
+            catch (Exception ex)
+            {
+                log.Error(ex.ToString());
+            }
+            return vepa;
+        }
+
+        public static VepaInfo[] getAllVepaInfos()
+        {
+            return db.getAllVepaInfos();
+        }
+
+        public static void updateVepa()
+        {
+            log.Info("Downloading new Vepa");
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
+            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+
+            Stream contentStream = response.GetResponseStream();
+
+            // The server's Date response header, in RFC1123 format, stands in for the release
+            // time; a missing header throws.
+            DateTime parsedDateTime = DateTime.ParseExact(response.Headers["Date"], "r", System.Globalization.CultureInfo.InvariantCulture);
+            log.Debug(parsedDateTime.GetDateTimeFormats('r', System.Globalization.CultureInfo.InvariantCulture)[0]);
+
+            int chunkSize = 1024;
+            byte[] data = new byte[chunkSize];
+            int size = 0;
+
+            // The file id is the count of files already in pdf/, so ids match versions only while
+            // files and database rows stay in step.
+            int fileid = Directory.GetFiles("pdf/").Length;
+            StringBuilder vepaPath = new StringBuilder(9);
+            vepaPath.Append("pdf/");
+            vepaPath.Append(fileid);
+            vepaPath.Append(".pdf");
+
+            FileStream stream = File.Create(vepaPath.ToString());
+
+            while ((size = contentStream.Read(data, 0, chunkSize)) != 0)
+            {
+                stream.Write(data, 0, size);
+            }
+            stream.Close();
+
+
+
+            //VepaInfo Erstellen
+            VepaInfo info = new VepaInfo();
+            VepaInfo lastInfo = db.getLatestVepaInfo();
+            // The first download gets version 0, matching file id 0 on an empty directory.
+            if (lastInfo != null)
+                info.Version = db.getLatestVepaInfo().Version + 1;
+            else
+                info.Version = 0;
+            info.ReleaseDateTime = parsedDateTime;
+
+            FileStream fs = File.OpenRead(vepaPath.ToString());
+            MD5 md5 = new MD5CryptoServiceProvider();
+            ASCIIEncoding encode = new System.Text.ASCIIEncoding();
+            // The raw digest bytes are decoded as ASCII, so bytes above 127 turn into '?'; the
+            // value is not stored by createVepaInfo.
+            info.PdfHash = encode.GetString(md5.ComputeHash(fs));
+            fs.Close();
+
+            db.createVepaInfo(info);
+        }
+
+        static DateTime CurrentVepaDateTime()
+        {
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
+            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+            // Only the header is needed; the response is closed without reading the body.
+            DateTime parsedDateTime = DateTime.ParseExact(response.Headers["Date"], "r", System.Globalization.CultureInfo.InvariantCulture);
+            response.Close();
+            response.Dispose();
+
+            return parsedDateTime;
+        }
+
+        public static void UpdateTimerEvent(Object source, ElapsedEventArgs e)
+        {
+            VepaInfo lastinfo = db.getLatestVepaInfo();
+            if (lastinfo != null)
+            {
+                log.Info("Checking for new Vepa.");
+                // Downloads when the server's current Date is later than the stored release, so
+                // any tick with the clock advanced counts as newer.
+                if (lastinfo.ReleaseDateTime.Ticks < CurrentVepaDateTime().Ticks)
+                {
+                    updateVepa();
+                }
+            }
+            else
+            {
+                // An empty database always triggers the first download.
+                updateVepa();
+            }
+        }
+    }
+}
