@@ -1,5 +1,6 @@
 using System;
 
+using Vepa.Server.Config;
 using Vepa.Server.Networking;
 
 
@@ -14,6 +15,11 @@ namespace Vepa.Server
         {
             // Logging must be configured before VepaManager.Init logs anything.
             log4net.Config.BasicConfigurator.Configure();
+
+            // The schedule's URL may be given as the first argument; VepaManager reads it from the
+            // config.
+            if (args.Length > 0)
+                ConfigManager.config.ServerUri = new Uri(args[0]);
 
             // Init creates the timer, which the UpdateInterval and AutoUpdate setters dereference,
             // so it must run first.

@@ -6,6 +6,7 @@ using System.Text;
 using System.Security.Cryptography;
 
 using System.Timers;
+using Vepa.Server.Config;
 using Vepa.Server.Database;
 using Vepa.Shared;
 
@@ -21,7 +22,6 @@ namespace Vepa.Server
         static bool _autoupdate;
         static int _updateinterval;
         static Timer updateTimer;
-        static Uri uri = new Uri("https://schedule.example/vertretung/vertretung.pdf");
 
         static IDatabase db;
 
@@ -67,10 +67,9 @@ namespace Vepa.Server
             db = new SQLite();
             db.Open();
 
-            // The relative path "pdf" is used for both storing and reading PDFs;
-            // Config.PDFLocation is not consulted.
-            if (!Directory.Exists("pdf"))
-                Directory.CreateDirectory("pdf");
+            // The relative path Config.PDFLocation is used for both storing and reading PDFs.
+            if (!Directory.Exists(ConfigManager.config.PDFLocation))
+                Directory.CreateDirectory(ConfigManager.config.PDFLocation);
 
             updateTimer = new Timer();
             updateTimer.Interval = 5000;
@@ -88,8 +87,8 @@ namespace Vepa.Server
             vepa.Info = db.getVepaInfo(version);
 
             StringBuilder vepaPath = new StringBuilder(9);
-            vepaPath.Append("pdf/");
-            // File names are the version number, e.g. version 3 reads pdf/3.pdf.
+            vepaPath.Append(ConfigManager.config.PDFLocation);
+            // File names are the version number, e.g. version 3 reads 3.pdf in the PDF folder.
             vepaPath.Append(version);
             vepaPath.Append(".pdf");
             try
@@ -133,25 +132,25 @@ namespace Vepa.Server
         public static void updateVepa()
         {
             log.Info("Downloading new Vepa");
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(ConfigManager.config.ServerUri);
             HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
             Stream contentStream = response.GetResponseStream();
 
-            // The server's Date response header, in RFC1123 format, stands in for the release
-            // time; a missing header throws.
-            DateTime parsedDateTime = DateTime.ParseExact(response.Headers["Date"], "r", System.Globalization.CultureInfo.InvariantCulture);
+            // The PDF's Last-Modified response header, in RFC1123 format, is the release time; a
+            // missing header throws.
+            DateTime parsedDateTime = DateTime.ParseExact(response.Headers["Last-Modified"], "r", System.Globalization.CultureInfo.InvariantCulture);
             log.Debug(parsedDateTime.GetDateTimeFormats('r', System.Globalization.CultureInfo.InvariantCulture)[0]);
 
             int chunkSize = 1024;
             byte[] data = new byte[chunkSize];
             int size = 0;
 
-            // The file id is the count of files already in pdf/, so ids match versions only while
-            // files and database rows stay in step.
-            int fileid = Directory.GetFiles("pdf/").Length;
+            // The file id is the count of files already in the PDF folder, so ids match versions
+            // only while files and database rows stay in step.
+            int fileid = Directory.GetFiles(ConfigManager.config.PDFLocation).Length;
             StringBuilder vepaPath = new StringBuilder(9);
-            vepaPath.Append("pdf/");
+            vepaPath.Append(ConfigManager.config.PDFLocation);
             vepaPath.Append(fileid);
             vepaPath.Append(".pdf");
 
@@ -177,10 +176,8 @@ namespace Vepa.Server
 
             FileStream fs = File.OpenRead(vepaPath.ToString());
             MD5 md5 = new MD5CryptoServiceProvider();
-            ASCIIEncoding encode = new System.Text.ASCIIEncoding();
-            // The raw digest bytes are decoded as ASCII, so bytes above 127 turn into '?'; the
-            // value is not stored by createVepaInfo.
-            info.PdfHash = encode.GetString(md5.ComputeHash(fs));
+            // The digest is stored as lowercase hex, so no byte of it is lost.
+            info.PdfHash = Convert.ToHexStringLower(md5.ComputeHash(fs));
             fs.Close();
 
             db.createVepaInfo(info);
@@ -188,10 +185,10 @@ namespace Vepa.Server
 
         static DateTime CurrentVepaDateTime()
         {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(ConfigManager.config.ServerUri);
             HttpWebResponse response = (HttpWebResponse)request.GetResponse();
             // Only the header is needed; the response is closed without reading the body.
-            DateTime parsedDateTime = DateTime.ParseExact(response.Headers["Date"], "r", System.Globalization.CultureInfo.InvariantCulture);
+            DateTime parsedDateTime = DateTime.ParseExact(response.Headers["Last-Modified"], "r", System.Globalization.CultureInfo.InvariantCulture);
             response.Close();
             response.Dispose();
 
@@ -204,8 +201,7 @@ namespace Vepa.Server
             if (lastinfo != null)
             {
                 log.Info("Checking for new Vepa.");
-                // Downloads when the server's current Date is later than the stored release, so
-                // any tick with the clock advanced counts as newer.
+                // Downloads when the PDF's Last-Modified is later than the stored release.
                 if (lastinfo.ReleaseDateTime.Ticks < CurrentVepaDateTime().Ticks)
                 {
                     updateVepa();

@@ -14,7 +14,11 @@ namespace Vepa.TestClient
         static TcpClient client;
         static void Main(string[] args)
         {
-           getList();
+            // "vepa" as the first argument saves version 0; otherwise the list is printed.
+            if (args.Length > 0 && args[0] == "vepa")
+                getVepa();
+            else
+                getList();
 
             Console.ReadLine();
         }
@@ -89,7 +93,7 @@ namespace Vepa.TestClient
         }
 
         /// <summary>
-        /// Not called from Main; it requests version 0 and saves it as a PDF.
+        /// Called from Main for the argument "vepa"; it requests version 0 and saves it as a PDF.
         /// </summary>
         private static void getVepa()
         {

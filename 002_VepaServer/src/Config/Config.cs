@@ -3,8 +3,7 @@ using System;
 namespace Vepa.Server.Config
 {
     /// <summary>
-    /// Holds default settings; the listener and VepaManager use their own literals for port and
-    /// URL, not these fields.
+    /// Holds the settings that the listener and VepaManager read, with their defaults.
     /// </summary>
     public class Config
     {

@@ -62,19 +62,16 @@ namespace Vepa.Server.Database
             con.Dispose();
         }
 
-        /// <summary>
-        /// Stores version and release only; the hash column is not written here.
-        /// </summary>
         public void createVepaInfo(VepaInfo vepa)
         {
             using (cmd = new SQLiteCommand(con))
             {
                 //update version
-                cmd.CommandText = "INSERT INTO Vepas (version, release) VALUES(@version, @release)";
+                cmd.CommandText = "INSERT INTO Vepas (version, release, hash) VALUES(@version, @release, @hash)";
                 cmd.Parameters.AddWithValue("@version", vepa.Version);
-                // Stored as culture-dependent text; the readers parse it with the invariant
-                // culture, so both must agree for reads to succeed.
-                cmd.Parameters.AddWithValue("@release", vepa.ReleaseDateTime.ToString());
+                // Stored as text in the invariant culture, the one the readers parse it with.
+                cmd.Parameters.AddWithValue("@release", vepa.ReleaseDateTime.ToString(provider));
+                cmd.Parameters.AddWithValue("@hash", vepa.PdfHash);
                 cmd.ExecuteNonQuery();
             }
             log.Info("Created new Vepa entry (Version: " + vepa.Version + ")");
@@ -89,7 +86,7 @@ namespace Vepa.Server.Database
             VepaInfo vepa = new VepaInfo();
             using (cmd = new SQLiteCommand(con))
             {
-                cmd.CommandText = "SELECT version, release FROM Vepas WHERE(version=@version)";
+                cmd.CommandText = "SELECT version, release, hash FROM Vepas WHERE(version=@version)";
                 cmd.Parameters.AddWithValue("@version", version);
                 SQLiteDataReader r = cmd.ExecuteReader();
                 // Read is called before HasRows, so HasRows is the only test for an empty result.
@@ -97,9 +94,9 @@ namespace Vepa.Server.Database
                 if (r.HasRows)
                 {
                     vepa.Version = r.GetInt32(0);
-                    // AssumeUniversal treats the stored text as UTC and returns a local-time
-                    // value.
-                    vepa.ReleaseDateTime = DateTime.Parse(r.GetString(1), provider, DateTimeStyles.AssumeUniversal);
+                    // The stored text is UTC and is read back as UTC.
+                    vepa.ReleaseDateTime = DateTime.Parse(r.GetString(1), provider, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
+                    vepa.PdfHash = r.GetValue(2) as string;
                 }
                 else
                 {
@@ -122,13 +119,14 @@ namespace Vepa.Server.Database
             List<VepaInfo> vepas = new List<VepaInfo>();
             using (cmd = new SQLiteCommand(con))
             {
-                cmd.CommandText = String.Format("SELECT version, release FROM Vepas");
+                cmd.CommandText = String.Format("SELECT version, release, hash FROM Vepas");
                 SQLiteDataReader r = cmd.ExecuteReader();
                 while (r.Read())
                 {
                     VepaInfo vepa = new VepaInfo();
                     vepa.Version = r.GetInt32(0);
-                    vepa.ReleaseDateTime = DateTime.Parse(r.GetString(1), provider, DateTimeStyles.AssumeUniversal);
+                    vepa.ReleaseDateTime = DateTime.Parse(r.GetString(1), provider, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
+                    vepa.PdfHash = r.GetValue(2) as string;
                     vepas.Add(vepa);
                 }
 
@@ -146,13 +144,14 @@ namespace Vepa.Server.Database
             VepaInfo vepa = new VepaInfo();
             using (cmd = new SQLiteCommand(con))
             {
-                cmd.CommandText = String.Format("SELECT version, release FROM Vepas ORDER BY version DESC LIMIT 1");
+                cmd.CommandText = String.Format("SELECT version, release, hash FROM Vepas ORDER BY version DESC LIMIT 1");
                 SQLiteDataReader r = cmd.ExecuteReader();
                 r.Read();
                 if (r.HasRows)
                 {
                     vepa.Version = r.GetInt32(0);
-                    vepa.ReleaseDateTime = DateTime.Parse(r.GetString(1), provider, DateTimeStyles.AssumeUniversal);
+                    vepa.ReleaseDateTime = DateTime.Parse(r.GetString(1), provider, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
+                    vepa.PdfHash = r.GetValue(2) as string;
                 }
                 else
                 {

@@ -28,7 +28,7 @@ namespace Vepa.Server.Networking
             // object exists.
             log.Info("New client connected. IP Adress: " + ((IPEndPoint)connection.Client.RemoteEndPoint).Address.ToString());
             this.connection = connection;
-            new Thread(doCommunication).Start();
+            new Thread(doCommunication) { IsBackground = true }.Start();
 
         }
 

@@ -3,6 +3,8 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 
+using Vepa.Server.Config;
+
 namespace Vepa.Server.Networking
 {
     /// <summary>
@@ -12,12 +14,9 @@ namespace Vepa.Server.Networking
     {
         private static readonly log4net.ILog log = log4net.LogManager.GetLogger(typeof(TCPServer));
 
-        /// <summary>
-        /// The listener binds port 7879 itself; serverListenPort is only logged.
-        /// </summary>
-        private TcpListener listener = new TcpListener(IPAddress.Any, 7879);
+        private TcpListener listener = new TcpListener(IPAddress.Any, ConfigManager.config.TCPListenPort);
         private Thread mainThread;
-        public int serverListenPort = 7879;
+        public int serverListenPort = ConfigManager.config.TCPListenPort;
 
         List<ServerThread> serverThreads = new List<ServerThread>();
 
@@ -30,6 +29,7 @@ namespace Vepa.Server.Networking
             log.Info("Starting Listern on Port " + serverListenPort);
             listener.Start();
             mainThread = new Thread(listen);
+            mainThread.IsBackground = true;
             mainThread.Start();
         }
 
