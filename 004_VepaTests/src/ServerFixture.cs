@@ -48,8 +48,7 @@ namespace Vepa.Tests
 
             log4net.Config.BasicConfigurator.Configure(Log);
             ConfigManager.config.ServerUri = new Uri("http://127.0.0.1:" + port + "/vertretung/vertretung.pdf");
-            Directory.CreateDirectory(Path.Combine(root, "work"));
-            Directory.SetCurrentDirectory(Path.Combine(root, "work"));
+            Directory.SetCurrentDirectory(NewDirectory());
             VepaManager.Init();
             new TCPServer().Start();
             WaitForListener(ConfigManager.config.TCPListenPort);

@@ -85,15 +85,16 @@ namespace Vepa.Tests
         [Fact]
         public void InvalidLine_IsLoggedAndTheConnectionGoesOn()
         {
+            bool warned() => fixture.Log.GetEvents().Any(e => e.Level == log4net.Core.Level.Warn && e.RenderedMessage.StartsWith("Invalid packet"));
             using Connection connection = new Connection();
             connection.Send("no packet");
             // The server reads a line only when new bytes wait on the socket, so the next request
             // goes out once this one is logged.
-            for (int i = 0; i < 100 && !fixture.Log.GetEvents().Any(e => e.Level == log4net.Core.Level.Warn && e.RenderedMessage.StartsWith("Invalid packet")); i++)
+            for (int i = 0; i < 100 && !warned(); i++)
                 Thread.Sleep(100);
             ListResponse response = connection.Ask<ListResponse>("{\"Type\":2}");
 
-            Assert.Contains(fixture.Log.GetEvents(), e => e.Level == log4net.Core.Level.Warn && e.RenderedMessage.StartsWith("Invalid packet"));
+            Assert.True(warned());
             Assert.Equal(PacketType.ListResponse, response.Type);
         }
     }
