@@ -3,6 +3,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 
 using System.Timers;
@@ -133,7 +134,7 @@ namespace Vepa.Server
         {
             log.Info("Downloading new Vepa");
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(ConfigManager.config.ServerUri);
-            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+            using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
             Stream contentStream = response.GetResponseStream();
 
@@ -146,15 +147,15 @@ namespace Vepa.Server
             byte[] data = new byte[chunkSize];
             int size = 0;
 
-            // The file id is the count of files already in the PDF folder, so ids match versions
-            // only while files and database rows stay in step.
-            int fileid = Directory.GetFiles(ConfigManager.config.PDFLocation).Length;
+            // The file id is the version this download gets, so a file left by a failed download
+            // is overwritten by the next one.
+            int fileid = db.getLatestVepaInfo() != null ? db.getLatestVepaInfo().Version + 1 : 0;
             StringBuilder vepaPath = new StringBuilder(9);
             vepaPath.Append(ConfigManager.config.PDFLocation);
             vepaPath.Append(fileid);
             vepaPath.Append(".pdf");
 
-            FileStream stream = File.Create(vepaPath.ToString());
+            using FileStream stream = File.Create(vepaPath.ToString());
 
             while ((size = contentStream.Read(data, 0, chunkSize)) != 0)
             {
@@ -167,14 +168,14 @@ namespace Vepa.Server
             //VepaInfo Erstellen
             VepaInfo info = new VepaInfo();
             VepaInfo lastInfo = db.getLatestVepaInfo();
-            // The first download gets version 0, matching file id 0 on an empty directory.
+            // The first download gets version 0, the same as its file id.
             if (lastInfo != null)
                 info.Version = db.getLatestVepaInfo().Version + 1;
             else
                 info.Version = 0;
             info.ReleaseDateTime = parsedDateTime;
 
-            FileStream fs = File.OpenRead(vepaPath.ToString());
+            using FileStream fs = File.OpenRead(vepaPath.ToString());
             MD5 md5 = new MD5CryptoServiceProvider();
             // The digest is stored as lowercase hex, so no byte of it is lost.
             info.PdfHash = Convert.ToHexStringLower(md5.ComputeHash(fs));
@@ -195,6 +196,8 @@ namespace Vepa.Server
             return parsedDateTime;
         }
 
+        // Ticks that overlap a long download wait for it, so that each version is stored once.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void UpdateTimerEvent(Object source, ElapsedEventArgs e)
         {
             VepaInfo lastinfo = db.getLatestVepaInfo();

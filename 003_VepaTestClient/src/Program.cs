@@ -32,7 +32,7 @@ namespace Vepa.TestClient
                 // Both routines connect to the fixed local port 7879.
                 client = new TcpClient("127.0.0.1", 7879);
 
-                NetworkStream ns = client.GetStream();
+                using NetworkStream ns = client.GetStream();
 
                 StreamReader reader = new StreamReader(ns);
                 StreamWriter writer = new StreamWriter(ns);
@@ -52,9 +52,8 @@ namespace Vepa.TestClient
                 StringBuilder myCompleteMessage = new StringBuilder();
                 int numberOfBytesRead = 0;
 
-                // The loop stops as soon as no bytes are buffered, so a reply still in transit can
-                // be cut off and fail to deserialize; it also has no explicit end marker since the
-                // request is line-based but the reply is read raw.
+                // The reply has no end marker and may arrive in several segments, so the loop goes
+                // on until what it read is a whole JSON value or the server closes the connection.
                 do
                 {
                     numberOfBytesRead = ns.Read(bytes, 0, bytes.Length);
@@ -63,7 +62,7 @@ namespace Vepa.TestClient
                     // replaced rather than kept.
                     myCompleteMessage.AppendFormat("{0}", Encoding.ASCII.GetString(bytes, 0, numberOfBytesRead));
 
-                } while (ns.DataAvailable);
+                } while (numberOfBytesRead > 0 && (ns.DataAvailable || !IsComplete(myCompleteMessage)));
 
 
                 ListResponse response = Newtonsoft.Json.JsonConvert.DeserializeObject<ListResponse>(myCompleteMessage.ToString());
@@ -103,7 +102,7 @@ namespace Vepa.TestClient
                 Console.WriteLine("Opening TCP Client..");
                 client = new TcpClient("127.0.0.1", 7879);
 
-                NetworkStream ns = client.GetStream();
+                using NetworkStream ns = client.GetStream();
 
                 StreamReader reader = new StreamReader(ns);
                 StreamWriter writer = new StreamWriter(ns);
@@ -128,7 +127,7 @@ namespace Vepa.TestClient
 
                     myCompleteMessage.AppendFormat("{0}", Encoding.ASCII.GetString(bytes, 0, numberOfBytesRead));
 
-                } while (ns.DataAvailable);
+                } while (numberOfBytesRead > 0 && (ns.DataAvailable || !IsComplete(myCompleteMessage)));
 
 
                 VepaResponse response = Newtonsoft.Json.JsonConvert.DeserializeObject<VepaResponse>(myCompleteMessage.ToString());
@@ -163,6 +162,22 @@ namespace Vepa.TestClient
             Console.WriteLine("Press a key to exit.");
             Console.ReadLine();
 
+        }
+
+        /// <summary>
+        /// Whether the text read so far is a whole JSON value.
+        /// </summary>
+        static bool IsComplete(StringBuilder message)
+        {
+            try
+            {
+                Newtonsoft.Json.Linq.JToken.Parse(message.ToString());
+                return true;
+            }
+            catch (Newtonsoft.Json.JsonReaderException)
+            {
+                return false;
+            }
         }
     }
 }

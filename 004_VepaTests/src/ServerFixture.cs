@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 
 using log4net.Appender;
 using Vepa.Server;
@@ -29,6 +30,7 @@ namespace Vepa.Tests
 
         readonly string root = Directory.CreateTempSubdirectory("vepa").FullName;
         readonly Process standIn;
+        readonly TcpListener relay;
 
         public ServerFixture()
         {
@@ -39,10 +41,7 @@ namespace Vepa.Tests
             File.SetLastWriteTimeUtc(ServedPdf, Version0Release);
             Version0Bytes = File.ReadAllBytes(ServedPdf);
 
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = FreePort();
             standIn = Process.Start("python3", new[] { "-m", "http.server", port.ToString(), "--bind", "127.0.0.1", "--directory", served });
             WaitForListener(port);
 
@@ -50,10 +49,49 @@ namespace Vepa.Tests
             ConfigManager.config.ServerUri = new Uri("http://127.0.0.1:" + port + "/vertretung/vertretung.pdf");
             Directory.SetCurrentDirectory(NewDirectory());
             VepaManager.Init();
+            // The test client's fixed port gets the relay, and the server a free one.
+            relay = new TcpListener(IPAddress.Loopback, ConfigManager.config.TCPListenPort);
+            ConfigManager.config.TCPListenPort = FreePort();
             new TCPServer().Start();
             WaitForListener(ConfigManager.config.TCPListenPort);
+            relay.Start();
+            _ = Relay(ConfigManager.config.TCPListenPort);
 
             VepaManager.UpdateTimerEvent(null, null);
+        }
+
+        public static int FreePort()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        /// <summary>
+        /// Passes each client's requests on to the server, and each reply back in two segments a
+        /// moment apart, as a network does with larger replies.
+        /// </summary>
+        async Task Relay(int serverPort)
+        {
+            while (true)
+            {
+                TcpClient client = await relay.AcceptTcpClientAsync();
+                TcpClient server = new TcpClient("127.0.0.1", serverPort);
+                _ = client.GetStream().CopyToAsync(server.GetStream()).ContinueWith(t => server.Dispose());
+                _ = Task.Run(async () =>
+                {
+                    byte[] buffer = new byte[1 << 20];
+                    int read;
+                    while ((read = await server.GetStream().ReadAsync(buffer)) > 0)
+                    {
+                        await client.GetStream().WriteAsync(buffer.AsMemory(0, read / 2));
+                        await Task.Delay(200);
+                        await client.GetStream().WriteAsync(buffer.AsMemory(read / 2, read - read / 2));
+                    }
+                }).ContinueWith(t => client.Dispose());
+            }
         }
 
         public string NewDirectory()
@@ -79,6 +117,7 @@ namespace Vepa.Tests
 
         public void Dispose()
         {
+            relay.Stop();
             standIn.Kill();
             standIn.WaitForExit();
         }

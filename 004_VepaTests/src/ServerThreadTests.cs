@@ -3,9 +3,11 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 
 using Newtonsoft.Json;
 using Vepa.Server.Config;
+using Vepa.Server.Networking;
 using Vepa.Shared.Networking;
 using Xunit;
 
@@ -82,20 +84,61 @@ namespace Vepa.Tests
             Assert.Null(unknown.Vepa.Data);
         }
 
+        /// <summary>
+        /// Waits up to ten seconds for a log event of the level whose message starts so.
+        /// </summary>
+        bool Logged(log4net.Core.Level level, string start)
+        {
+            for (int i = 0; i < 100; i++, Thread.Sleep(100))
+                if (fixture.Log.GetEvents().Any(e => e.Level == level && e.RenderedMessage.StartsWith(start)))
+                    return true;
+            return false;
+        }
+
         [Fact]
         public void InvalidLine_IsLoggedAndTheConnectionGoesOn()
         {
-            bool warned() => fixture.Log.GetEvents().Any(e => e.Level == log4net.Core.Level.Warn && e.RenderedMessage.StartsWith("Invalid packet"));
             using Connection connection = new Connection();
             connection.Send("no packet");
             // The server reads a line only when new bytes wait on the socket, so the next request
             // goes out once this one is logged.
-            for (int i = 0; i < 100 && !warned(); i++)
-                Thread.Sleep(100);
+            Assert.True(Logged(log4net.Core.Level.Warn, "Invalid packet"));
             ListResponse response = connection.Ask<ListResponse>("{\"Type\":2}");
 
-            Assert.True(warned());
             Assert.Equal(PacketType.ListResponse, response.Type);
+        }
+
+        [Fact]
+        public void ResetConnection_IsLoggedAndTheServerGoesOn()
+        {
+            using (TcpClient client = new TcpClient("127.0.0.1", ConfigManager.config.TCPListenPort))
+            {
+                // Half a request, so that the server is reading the line when the reset comes.
+                client.GetStream().Write("{"u8);
+                Thread.Sleep(500);
+                client.LingerState = new LingerOption(true, 0);
+                client.Client.Close();
+            }
+            Assert.True(Logged(log4net.Core.Level.Error, "Connection to"));
+
+            using Connection connection = new Connection();
+            Assert.Equal(PacketType.ListResponse, connection.Ask<ListResponse>("{\"Type\":2}").Type);
+        }
+
+        [Fact]
+        public void Stop_EndsWhileAClientIsConnected()
+        {
+            int port = ConfigManager.config.TCPListenPort;
+            ConfigManager.config.TCPListenPort = ServerFixture.FreePort();
+            TCPServer server = new TCPServer();
+            server.Start();
+            using Connection first = new Connection(), second = new Connection();
+            ConfigManager.config.TCPListenPort = port;
+            first.Ask<ListResponse>("{\"Type\":2}");
+            // The second client is served only once the listener has taken on the first.
+            second.Ask<ListResponse>("{\"Type\":2}");
+
+            Assert.True(Task.Run(server.Stop).Wait(10000));
         }
     }
 }

@@ -33,6 +33,8 @@ namespace Vepa.Tests
             VepaManager.UpdateTimerEvent(null, null);
             Assert.Single(VepaManager.getAllVepaInfos());
 
+            // A download that failed midway left a partial file and no row.
+            File.WriteAllText(ConfigManager.config.PDFLocation + "1.pdf", "%PDF-");
             // Changed within the hour, so a release read back as local time would hide it.
             File.AppendAllText(fixture.ServedPdf, "% changed\n");
             DateTime changed = fixture.Version0Release.AddMinutes(30);

@@ -88,7 +88,7 @@ namespace Vepa.Server.Database
             {
                 cmd.CommandText = "SELECT version, release, hash FROM Vepas WHERE(version=@version)";
                 cmd.Parameters.AddWithValue("@version", version);
-                SQLiteDataReader r = cmd.ExecuteReader();
+                using SQLiteDataReader r = cmd.ExecuteReader();
                 // Read is called before HasRows, so HasRows is the only test for an empty result.
                 r.Read();
                 if (r.HasRows)
@@ -120,7 +120,7 @@ namespace Vepa.Server.Database
             using (cmd = new SQLiteCommand(con))
             {
                 cmd.CommandText = String.Format("SELECT version, release, hash FROM Vepas");
-                SQLiteDataReader r = cmd.ExecuteReader();
+                using SQLiteDataReader r = cmd.ExecuteReader();
                 while (r.Read())
                 {
                     VepaInfo vepa = new VepaInfo();
@@ -145,7 +145,7 @@ namespace Vepa.Server.Database
             using (cmd = new SQLiteCommand(con))
             {
                 cmd.CommandText = String.Format("SELECT version, release, hash FROM Vepas ORDER BY version DESC LIMIT 1");
-                SQLiteDataReader r = cmd.ExecuteReader();
+                using SQLiteDataReader r = cmd.ExecuteReader();
                 r.Read();
                 if (r.HasRows)
                 {

@@ -50,11 +50,11 @@ namespace Vepa.Server.Networking
                 // until its newline arrives.
                 if (connection.Available > 0)
                 {
-                    string line = reader.ReadLine();
-                    if (line == null)
-                        break;
                     try
                     {
+                        string line = reader.ReadLine();
+                        if (line == null)
+                            break;
                         // Parsed once as the base Packet to read the type, then again as the
                         // concrete request type.
                         Packet packet = JsonConvert.DeserializeObject<Packet>(line);
@@ -91,6 +91,12 @@ namespace Vepa.Server.Networking
                     {
                         log.Warn("Invalid packet received from " + ((IPEndPoint)connection.Client.RemoteEndPoint).Address.ToString() + ": " + ex.Message);
                     }
+                    catch (Exception ex)
+                    {
+                        // A reset connection or a failed answer ends this client only.
+                        log.Error("Connection to " + ((IPEndPoint)connection.Client.RemoteEndPoint).Address.ToString() + " failed: " + ex.Message);
+                        break;
+                    }
                 }
 
             }
@@ -102,6 +108,7 @@ namespace Vepa.Server.Networking
             n.Dispose();
             reader.Dispose();
             writer.Dispose();
+            running = false;
         }
 
         public bool IsConnected(TcpClient client)

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
@@ -34,13 +35,13 @@ namespace Vepa.Server.Networking
         }
 
         /// <summary>
-        /// Blocks until every client thread has cleared running; it is never cleared in
-        /// ServerThread, so this waits forever once any client has connected.
+        /// Stops the listener, which ends the accept loop, then blocks until every client thread
+        /// has cleared running.
         /// </summary>
         public void Stop()
         {
             log.Info("Killing all TCP connections");
-            mainThread.Abort();
+            listener.Stop();
             foreach (ServerThread t in serverThreads)
             {
                 t.stop = true;
@@ -54,12 +55,23 @@ namespace Vepa.Server.Networking
         private void listen()
         {
             log.Info("Listining...");
-            while (true)
+            try
             {
-                TcpClient newConnection = listener.AcceptTcpClient();
-                // Finished ServerThreads are never removed, so the list grows with every
-                // connection.
-                serverThreads.Add(new ServerThread(newConnection));
+                while (true)
+                {
+                    TcpClient newConnection = listener.AcceptTcpClient();
+                    // Finished ServerThreads are never removed, so the list grows with every
+                    // connection.
+                    serverThreads.Add(new ServerThread(newConnection));
+                }
+            }
+            catch (SocketException ex) when (ex.SocketErrorCode == SocketError.Interrupted)
+            {
+                // Stop stopped the listener while it waited for a client.
+            }
+            catch (InvalidOperationException)
+            {
+                // Stop stopped the listener between two clients.
             }
         }
     }
