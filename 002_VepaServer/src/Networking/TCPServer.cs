@@ -35,13 +35,14 @@ namespace Vepa.Server.Networking
         }
 
         /// <summary>
-        /// Stops the listener, which ends the accept loop, then blocks until every client thread
-        /// has cleared running.
+        /// Stops the listener and waits until the accept loop has ended, so that no client is added
+        /// while the list is walked, then blocks until every client thread has cleared running.
         /// </summary>
         public void Stop()
         {
             log.Info("Killing all TCP connections");
             listener.Stop();
+            mainThread.Join();
             foreach (ServerThread t in serverThreads)
             {
                 t.stop = true;
