@@ -149,7 +149,8 @@ namespace Vepa.Server
 
             // The file id is the version this download gets, so a file left by a failed download
             // is overwritten by the next one.
-            int fileid = db.getLatestVepaInfo() != null ? db.getLatestVepaInfo().Version + 1 : 0;
+            VepaInfo latest = db.getLatestVepaInfo();
+            int fileid = latest != null ? latest.Version + 1 : 0;
             StringBuilder vepaPath = new StringBuilder(9);
             vepaPath.Append(ConfigManager.config.PDFLocation);
             vepaPath.Append(fileid);
