@@ -77,10 +77,10 @@ namespace Vepa.Server.Networking
                                 break;
                             case (PacketType.ListRequest):
                                 {
-                                    ListResponse testResponse = new ListResponse();
-                                    testResponse.List = VepaManager.getAllVepaInfos();
+                                    ListResponse listResponse = new ListResponse();
+                                    listResponse.List = VepaManager.getAllVepaInfos();
                                     log.Info(String.Format("Sending List to {0}", ((IPEndPoint)connection.Client.RemoteEndPoint).Address.ToString()));
-                                    writer.Write(JsonConvert.SerializeObject(testResponse, Formatting.Indented));
+                                    writer.Write(JsonConvert.SerializeObject(listResponse, Formatting.Indented));
                                     writer.Flush();
                                 }
                                 break;
