@@ -117,8 +117,7 @@ namespace Vepa.Server.Networking
             {
                 // Poll reporting readable with zero bytes available means the peer closed; any
                 // socket exception counts as disconnected.
-                bool b = (!(client.Client.Poll(1, SelectMode.SelectRead) && client.Client.Available == 0));
-                return b;
+                return !(client.Client.Poll(1, SelectMode.SelectRead) && client.Client.Available == 0);
             }
             catch
             {
