@@ -171,7 +171,7 @@ namespace Vepa.Server
             VepaInfo lastInfo = db.getLatestVepaInfo();
             // The first download gets version 0, the same as its file id.
             if (lastInfo != null)
-                info.Version = db.getLatestVepaInfo().Version + 1;
+                info.Version = lastInfo.Version + 1;
             else
                 info.Version = 0;
             info.ReleaseDateTime = parsedDateTime;
