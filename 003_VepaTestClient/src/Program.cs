@@ -138,11 +138,11 @@ namespace Vepa.TestClient
                 // "3.pdf" in the working directory; FileMode.Create overwrites an existing file.
                 FileStream fs = new FileStream(response.Vepa.Info.Version + ".pdf", FileMode.Create);
 
-                BinaryWriter writer2 = new BinaryWriter(fs);
+                BinaryWriter fileWriter = new BinaryWriter(fs);
 
                 // The document arrives as Base64 text inside the JSON reply and is written back as
                 // raw bytes.
-                writer2.Write(Convert.FromBase64String( response.Vepa.Data));
+                fileWriter.Write(Convert.FromBase64String( response.Vepa.Data));
 
 
                 fs.Close();
