@@ -149,8 +149,8 @@ namespace Vepa.Server
 
             // The file id is the version this download gets, so a file left by a failed download
             // is overwritten by the next one.
-            VepaInfo latest = db.getLatestVepaInfo();
-            int fileid = latest != null ? latest.Version + 1 : 0;
+            VepaInfo lastInfo = db.getLatestVepaInfo();
+            int fileid = lastInfo != null ? lastInfo.Version + 1 : 0;
             StringBuilder vepaPath = new StringBuilder(9);
             vepaPath.Append(ConfigManager.config.PDFLocation);
             vepaPath.Append(fileid);
@@ -168,7 +168,6 @@ namespace Vepa.Server
 
             //VepaInfo Erstellen
             VepaInfo info = new VepaInfo();
-            VepaInfo lastInfo = db.getLatestVepaInfo();
             // The first download gets version 0, the same as its file id.
             if (lastInfo != null)
                 info.Version = lastInfo.Version + 1;
